@@ -318,9 +318,12 @@ public sealed class RCCL : IDisposable
                     {
                         ACL CAdd = new ACL { b = Cx.b }; // korrekt müssten beide gleich sein
                         // Each group id list becomes one child of CAdd, keeping the order in which
-                        // the ids are stored.
-                        foreach ( List<uint> GroupId in Cx.LstGroupId )
-                            CAdd.C = _SearchByGroupId( GroupId, ckbCrypt );
+                        // the ids are stored; a node where no word ends gives an entry with none.
+                        if ( Cx.l != null )
+                        {
+                            foreach ( List<uint> GroupId in Cx.LstGroupId )
+                                CAdd.C = _SearchByGroupId( GroupId, ckbCrypt );
+                        }
                         CLstReturn.C = CAdd;
                     }
                 }
@@ -339,8 +342,8 @@ public sealed class RCCL : IDisposable
                         foreach ( List<uint> id in lst )
                         {
                             Cid.C = _SearchByGroupId( id, ckbCrypt );
-                            CLstReturn.C = Cid;
                         }
+                        CLstReturn.C = Cid;
                     }
                 }
             }
@@ -388,8 +391,9 @@ public sealed class RCCL : IDisposable
                 List<byte> LstByte = new List<byte>();
 
                 ACL Cret = _GetByAssociate( Ctheme, C.b, LstByte );
-                // On a miss _GetByAssociate returns a node with no l value, so the key is skipped.
-                if ( Cret.l != null )
+                // On a miss _GetByAssociate returns the last node it reached, so a hit is a walk
+                // that matched every byte of the key.
+                if ( Cret.l != null && LstByte.Count == C.b.Length )
                 {
                     // LstByte holds the bytes matched during the walk, which on a hit equal the
                     // key.
@@ -490,9 +494,8 @@ public sealed class RCCL : IDisposable
                         if ( associate[i] != ba[i] )
                             return null;
                     }
-                    // The key is appended rather than the whole edge, so LstByte holds the typed
-                    // prefix, not the full edge text.
-                    LstByte.AddRange( associate );
+                    // The whole edge is appended, so the keys below it keep their full text.
+                    LstByte.AddRange( ba );
                     return new ACL { n = LstByte, l = ckb.Read_l( C.p ), p = C.p };
                 }
                 else
@@ -585,8 +588,7 @@ public sealed class RCCL : IDisposable
                         if ( associate[i] != Cx.b[i] )
                             return null;
                     }
-                    LstByte.AddRange( associate );
-                    // The typed part of the key is recorded, not the whole edge.
+                    LstByte.AddRange( Cx.b );
                     Cx.n = LstByte;
                     return Cx;
                 }
