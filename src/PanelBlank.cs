@@ -301,19 +301,19 @@ namespace PRIVANO.Space
 					else if(item is TextBlock)
 					{	txt+=(item as TextBlock).Text +"\n";
 					}
-					else if(item is ScrollViewer)
-					{	if((item as ScrollViewer).Content is Image)
+					else if(item is ScrollViewer || item is StackPanel)	// a StackPanel is searched like the one in a ScrollViewer
+					{	if((item as ScrollViewer)?.Content is Image)
 						{	Clipboard.SetImage(((item as ScrollViewer).Content as Image).Source as System.Windows.Media.Imaging.BitmapSource);
 							return;
 						}
-						else if((item as ScrollViewer).Content is TextBlock)
+						else if((item as ScrollViewer)?.Content is TextBlock)
 						{	txt+=((item as ScrollViewer).Content as TextBlock).Text +"\n";
 						}
-						else if((item as ScrollViewer).Content is TextBox)
+						else if((item as ScrollViewer)?.Content is TextBox)
 						{	txt+=((item as ScrollViewer).Content as TextBox).Text +"\n";
 						}
-						else if((item as ScrollViewer).Content is StackPanel)
-						{	foreach (UIElement item1 in ((item as ScrollViewer).Content as StackPanel).Children)
+						else if(item is StackPanel || (item as ScrollViewer).Content is StackPanel)
+						{	foreach (UIElement item1 in (((item as ScrollViewer)?.Content ?? item) as StackPanel).Children)
 							{	if(item1 is Image)
 								{	Clipboard.SetImage(((item1 as Image).Source as System.Windows.Media.Imaging.BitmapSource));
 									return;
