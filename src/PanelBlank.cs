@@ -255,11 +255,12 @@ namespace PRIVANO.Space
 		}
 
 		/// <summary>
-		/// Unlike the key and click paths, the menu commands leave n and l unchanged.
+		/// The menu commands set n to their own name and leave l null.
 		/// </summary>
 		private void menuOK_Click(object sender, RoutedEventArgs e)
 		{	try
 			{	Cret.t	=ACL.ToStr(new byte[]{0x4f,0x4b});  // OK
+				Cret.n	="menuOK_Click";
 				win.Close();
 			}
 			catch (Exception ex)
@@ -271,6 +272,7 @@ namespace PRIVANO.Space
 		private void menuCancel_Click(object sender, RoutedEventArgs e)
 		{	try
 			{	Cret.t	="Cancel";
+				Cret.n	="menuCancel_Click";
 				win.Close();
 			}
 			catch (Exception ex)
