@@ -279,7 +279,7 @@ namespace PRIVANO.Space
 					LstGroup.Add(Group);
 					continue;
 				}
-				int GrouptCount=GetCountGroup(ba,ref i);
+				int GroupCount=GetCountGroup(ba,ref i);
 				j=0;
 				do
 				{	L=ba[i++];
@@ -298,7 +298,7 @@ namespace PRIVANO.Space
 					}
 					// The count ends a group in the middle of a block, so any unused flag bits in
 					// that block are ignored.
-					if(++j==GrouptCount) break;
+					if(++j==GroupCount) break;
 					if((L&0xc)==0)
 					{	Group.Add((ba[i++]));
 					}
@@ -311,7 +311,7 @@ namespace PRIVANO.Space
 					else
 					{	Group.Add(BitConverter.ToUInt32(new byte[]{0xff,0xff,0xff,ba[i++]},0));
 					}
-					if(++j==GrouptCount) break;
+					if(++j==GroupCount) break;
 					if((L&0x30)==0)
 					{	Group.Add((ba[i++]));
 					}
@@ -324,7 +324,7 @@ namespace PRIVANO.Space
 					else
 					{	Group.Add(BitConverter.ToUInt32(new byte[]{0xff,0xff,0xff,ba[i++]},0));
 					}
-					if(++j==GrouptCount) break;
+					if(++j==GroupCount) break;
 					if((L&0xc0)==0)
 					{	Group.Add((ba[i++]));
 					}
@@ -337,7 +337,7 @@ namespace PRIVANO.Space
 					else
 					{	Group.Add(BitConverter.ToUInt32(new byte[]{0xff,0xff,0xff,ba[i++]},0));
 					}
-					if(++j==GrouptCount) break;
+					if(++j==GroupCount) break;
 				} while(true);
 				LstGroup.Add(Group);
 			}
