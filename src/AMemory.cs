@@ -104,12 +104,12 @@ namespace PRIVANO.Space
             if (LstByte.Count == 0)
             {
                 LstByte.Add(b);
-                _Position = (uint)LstByte.Count;
+                _Position = LstByte.Count;
             }
             else if (_Position == LstByte.Count)
             {
                 LstByte.Add(b);
-                _Position = (uint)LstByte.Count;
+                _Position = LstByte.Count;
             }
             else if (_Position < LstByte.Count)
             {
@@ -135,12 +135,12 @@ namespace PRIVANO.Space
             if (LstByte.Count == 0)
             {
                 LstByte.AddRange(ba);
-                _Position = (uint)LstByte.Count;
+                _Position = LstByte.Count;
             }
             else if (_Position == LstByte.Count)
             {
                 LstByte.AddRange(ba);
-                _Position = (uint)LstByte.Count;
+                _Position = LstByte.Count;
             }
             else if (_Position < LstByte.Count)
             {
@@ -163,7 +163,7 @@ namespace PRIVANO.Space
                 {
                     LstByte.Add(ba[i++]);
                 }
-                _Position = (uint)LstByte.Count;
+                _Position = LstByte.Count;
             }
             else
             {
