@@ -575,8 +575,6 @@ public sealed class RCCL : IDisposable
             return C;
         }
 
-        ACL retC = null;
-
         foreach ( ACL Cx in C.LstC )
         {
             if ( Cx.b[0] == associate[0] )
@@ -608,7 +606,7 @@ public sealed class RCCL : IDisposable
                 }
             }
         }
-        return retC;
+        return null;
     }
 
     /// <summary>
