@@ -459,10 +459,10 @@ public sealed class RCCL : IDisposable
                         if ( associate[i] != ba[i] )
                             return -1;
                     }
-                    byte[] tmp = new byte[associate.Length - ba.Length];
-                    for ( int i = 0; i < tmp.Length; i++ )
-                        tmp[i] = associate[i + ba.Length];
-                    return _GetPosByAssociate( C.p, tmp, ckb );
+                    byte[] rest = new byte[associate.Length - ba.Length];
+                    for ( int i = 0; i < rest.Length; i++ )
+                        rest[i] = associate[i + ba.Length];
+                    return _GetPosByAssociate( C.p, rest, ckb );
                 }
             }
         }
@@ -506,11 +506,11 @@ public sealed class RCCL : IDisposable
                         if ( associate[i] != ba[i] )
                             return null;
                     }
-                    byte[] ret = new byte[associate.Length - ba.Length];
-                    for ( int i = 0; i < ret.Length; i++ )
-                        ret[i] = associate[i + ba.Length];
+                    byte[] rest = new byte[associate.Length - ba.Length];
+                    for ( int i = 0; i < rest.Length; i++ )
+                        rest[i] = associate[i + ba.Length];
                     LstByte.AddRange( ba ); // ok weil diese Länge passt zusammen
-                    return _GetPosByMaskAssociate( C.p, ret, ckb, LstByte );
+                    return _GetPosByMaskAssociate( C.p, rest, ckb, LstByte );
                 }
             }
         }
@@ -553,10 +553,10 @@ public sealed class RCCL : IDisposable
                             return C;
                         RetAssociate.Add( associate[i] );
                     }
-                    byte[] ret = new byte[associate.Length - Cx.b.Length];
-                    for ( int i = 0; i < ret.Length; i++ )
-                        ret[i] = associate[i + Cx.b.Length];
-                    return _GetByAssociate( Cx, ret, RetAssociate );
+                    byte[] rest = new byte[associate.Length - Cx.b.Length];
+                    for ( int i = 0; i < rest.Length; i++ )
+                        rest[i] = associate[i + Cx.b.Length];
+                    return _GetByAssociate( Cx, rest, RetAssociate );
                 }
             }
         }
@@ -598,11 +598,11 @@ public sealed class RCCL : IDisposable
                         if ( associate[i] != Cx.b[i] )
                             return null;
                     }
-                    byte[] ret = new byte[associate.Length - Cx.b.Length];
-                    for ( int i = 0; i < ret.Length; i++ )
-                        ret[i] = associate[i + Cx.b.Length];
+                    byte[] rest = new byte[associate.Length - Cx.b.Length];
+                    for ( int i = 0; i < rest.Length; i++ )
+                        rest[i] = associate[i + Cx.b.Length];
                     LstByte.AddRange( Cx.b ); // ok weil diese Länge passt zusammen
-                    return _GetByMaskAssociate( Cx, ret, LstByte );
+                    return _GetByMaskAssociate( Cx, rest, LstByte );
                 }
             }
         }
