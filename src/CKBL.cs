@@ -1316,9 +1316,9 @@ namespace PRIVANO.Space
                 // The finished marker overwrites the placeholder; children must be written
                 // afterwards, since readers expect them right after the parent's content.
                 As.SetByte(m, offsetRecord);
-                foreach (ACL LstRoot in C.LstC)
+                foreach (ACL Cchild in C.LstC)
                 {
-                    Write(LstRoot);
+                    Write(Cchild);
                 }
             }
             else if (mode == 194)
@@ -1375,9 +1375,9 @@ namespace PRIVANO.Space
                     As.Write(C.b);
                 }
                 As.SetByte(m, offsetRecord);
-                foreach (ACL LstRoot in C.LstC)
+                foreach (ACL Cchild in C.LstC)
                 {
-                    Write(LstRoot);
+                    Write(Cchild);
                 }
             }
             else if (mode == 10)
@@ -1424,9 +1424,9 @@ namespace PRIVANO.Space
                 As.Write(C.b);
 
                 As.SetByte(m, offsetRecord);
-                foreach (ACL LstRoot in C.LstC)
+                foreach (ACL Cchild in C.LstC)
                 {
-                    Write(LstRoot);
+                    Write(Cchild);
                 }
             }
             else
